@@ -1,0 +1,30 @@
+namespace SYRENO.Providers.Universal.Runtime;
+using System.Security.Cryptography;
+using SYRENO.ShardController.ProviderAdapter.Enums;
+using SYRENO.ShardController.ProviderAdapter.Errors;
+using SYRENO.ShardController.ProviderAdapter.Models.Requests;
+using SYRENO.Results;
+using SYRENO.Providers.Universal.Auth;
+using SYRENO.Providers.Universal.Configuration;
+using SYRENO.Providers.Universal.Expressions;
+using SYRENO.Providers.Universal.Http;
+using SYRENO.Providers.Universal.Logging;
+
+sealed class SystemEntropy : IEntropy
+{
+    /// <summary>
+    /// One shared instance; it holds no state, so reuse across calls is fine.
+    /// </summary>
+    public static SystemEntropy Instance { get; } = new();
+    public Guid NewGuid() => Guid.NewGuid();
+    /// <summary>
+    /// Uses the cryptographic generator rather than System.Random, so values cannot be predicted
+    /// from earlier ones; maxExclusive must be positive.
+    /// </summary>
+    public int Next(int maxExclusive) => RandomNumberGenerator.GetInt32(maxExclusive);
+    /// <summary>
+    /// Range is minInclusive to maxExclusive - 1, so (1, 7) yields 1 to 6; minInclusive must be
+    /// below maxExclusive.
+    /// </summary>
+    public int Next(int minInclusive, int maxExclusive) => RandomNumberGenerator.GetInt32(minInclusive, maxExclusive);
+}
