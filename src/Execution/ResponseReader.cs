@@ -52,7 +52,8 @@ internal sealed class ResponseReader
 		if (OutcomeMatch.Refusing(
 			OutcomeMatch.First(response.Outcome, in message),
 			call.StatusCode,
-			MessageReads.ProviderText(response.ErrorMessage, response.ErrorCode, in message)) is { } refusal)
+			MessageReads.ProviderText(response.ErrorMessage, response.ErrorCode, in message),
+			"Provider refused the payment") is { } refusal)
 		{
 			// Some answers still carry the provider's number for the payment.
 			var refusedId = refusal.Rule?.CarryPaymentId == true ? ReadPaymentId(response, in message) : null;
@@ -91,12 +92,12 @@ internal sealed class ResponseReader
 			return ExecuteResponses.AcceptedRedirect(redirect, paymentId, quote, redirectExpiresAt, call.Body);
 		}
 
-		if (method.AcceptEmpty && response.EmptyResult != ProviderResultType.Decline)
+		if (method.AcceptEmpty && response.EmptyResult != ProviderResultType.Declined)
 		{
 			return ExecuteResponses.Accepted(paymentId, expiresAt, call.Body);
 		}
 
-		return response.EmptyResult == ProviderResultType.Decline
+		return response.EmptyResult == ProviderResultType.Declined
 			? ExecuteResponses.Declined(
 				string.IsNullOrWhiteSpace(response.EmptyCode) ? "Api.NoActionInResponse" : response.EmptyCode!,
 				"Provider accepted the payment and sent neither a requisite nor a redirect",
@@ -331,7 +332,7 @@ internal sealed class ResponseReader
 					return null;
 				return details with { Phone = new PhonePaymentDetails(msisdn, holder) };
 			}
-			case PaymentDetailsType.Account:
+			case PaymentDetailsType.BankAccount:
 			{
 				if (string.IsNullOrWhiteSpace(value))
 					return null;

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using SYRENO.Providers.Universal.Expressions;
 using SYRENO.Providers.Universal.Runtime;
-using Types;
 
 namespace SYRENO.Providers.Universal.Execution;
 

@@ -29,7 +29,7 @@ internal static class PlaceholderCatalog
     private static readonly ModifierRule AmountModifiers = new(["plain", "minor", "natural", "f0", "f1", "f2", "f3", "f4"]);
     private static readonly ModifierRule IdModifiers = new(["n", "int32"]);
     private static readonly ModifierRule GuidModifiers = new(["n", "int32", "doc10", "line", "city", "postal"]);
-    private static readonly ModifierRule TimeModifiers = new(["unix", "unixms", "iso", "isoseconds", "isooffset", "datetime"], canShift: true);
+    private static readonly ModifierRule TimeModifiers = new(["unix", "unixms", "iso", "isoseconds", "isooffset", "datetime"], isTime: true);
     /// <summary>
     /// With extends TextModifiers, so phone, client-id, traffic and recipient-name rules also take
     /// digits, upper, lower and trim.
@@ -40,7 +40,7 @@ internal static class PlaceholderCatalog
     private static readonly ModifierRule RecipientNameModifiers = TextModifiers.With("first", "last");
     private static readonly ModifierRule UrlModifiers = new(["url", "trim"]);
     private static readonly ModifierRule PathModifiers = new(["with-query"]);
-    private static readonly ModifierRule QueryModifiers = new([], canQuery: true);
+    private static readonly ModifierRule QueryModifiers = new([], isQueryCanon: true);
     private static readonly ModifierRule BodyModifiers = new(["flat64", "sha256", "kv", "values", "query"]);
     private static readonly ModifierRule AccountModifiers = new(["mask", "sha256", "digits", "upper", "lower", "trim"]);
     private static readonly ModifierRule UncheckedModifiers = new([]);

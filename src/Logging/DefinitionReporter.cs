@@ -4,10 +4,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SYRENO.ShardController.ProviderAdapter.Enums;
 using SYRENO.ShardController.ProviderAdapter.Errors;
-using SYRENO.ShardController.ProviderAdapter.Models.Controllers;
-using SYRENO.ShardController.ProviderAdapter.Models.Requests;
-using SYRENO.ShardController.ProviderAdapter.Models.Results;
-using SYRENO.Results;
 using Types;
 
 /// <summary>

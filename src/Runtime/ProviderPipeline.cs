@@ -2,12 +2,8 @@ namespace SYRENO.Providers.Universal.Runtime;
 using SYRENO.ShardController.ProviderAdapter.Enums;
 using SYRENO.ShardController.ProviderAdapter.Errors;
 using SYRENO.ShardController.ProviderAdapter.Models;
-using SYRENO.ShardController.ProviderAdapter.Models.Requests;
-using SYRENO.Results;
-using SYRENO.Providers.Universal.Auth;
 using SYRENO.Providers.Universal.Configuration;
 using SYRENO.Providers.Universal.Expressions;
-using SYRENO.Providers.Universal.Http;
 using SYRENO.Providers.Universal.Logging;
 
 sealed class RequestPlan

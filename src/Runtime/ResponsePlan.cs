@@ -2,7 +2,6 @@ namespace SYRENO.Providers.Universal.Runtime;
 using SYRENO.ShardController.ProviderAdapter.Enums;
 using SYRENO.ShardController.ProviderAdapter.Errors;
 using SYRENO.ShardController.ProviderAdapter.Models;
-using SYRENO.Results;
 using SYRENO.Providers.Universal.Configuration;
 using SYRENO.Providers.Universal.Expressions;
 
