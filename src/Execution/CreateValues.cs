@@ -23,6 +23,24 @@ internal abstract partial class CreateValues : CallValues
     {
     }
 
+    /// <summary>The band, when there is one, names the account and its credentials; else the method does.</summary>
+    protected CreateValues(
+        ProviderPlan provider,
+        MethodPlan method,
+        AmountBand? band,
+        Guid attemptId,
+        decimal major,
+        string providerMethod,
+        DateTimeOffset now,
+        IEntropy entropy)
+        : base(provider, attemptId, band?.Account ?? method.Account, now, entropy)
+    {
+        Method = method;
+        Major = major;
+        ProviderMethod = providerMethod;
+        AccountName = band?.AccountName ?? method.AccountName;
+    }
+
     public MethodPlan Method { get; }
 
     public decimal Major { get; }
