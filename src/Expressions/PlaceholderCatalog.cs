@@ -239,8 +239,9 @@ internal static class PlaceholderCatalog
         new()
         {
             Name = "documentName",
-            Accepts = new Dictionary<TemplateScope, ModifierRule>(),
+            Accepts = In(UrlModifiers, Request),
             Proof = (x, p) => ValueFormats.UrlText(x.Request.Name, p.Modifier),
+            Gaps = ["Request, pay-in create: only a receipt knows it; a create that renders it throws."],
         },
 
         new()
@@ -583,9 +584,8 @@ internal static class PlaceholderCatalog
         }
 
         var receipt = new Dictionary<TemplateScope, ModifierRule>(entry.Accepts);
-        // An entry with a Proof renderer but no Request scope, such as documentName with empty
-        // Accepts, gets no Proof scope. Its renderer exists but validation reports it as unknown
-        // in a receipt.
+        // An entry with a Proof renderer but no Request scope gets no Proof scope. Its renderer
+        // exists but validation reports it as unknown in a receipt.
         if (entry.Proof is not null && entry.Accepts.TryGetValue(Request, out var rule))
         {
             receipt[TemplateScope.Proof] = rule;
