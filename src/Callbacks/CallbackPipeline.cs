@@ -253,10 +253,16 @@ internal sealed class CallbackPipeline
     {
         var plan = _signature;
 
-        // With no key of either kind nothing can be checked, so the callback passes unverified.
-        if (!plan.Enabled || (plan.Key is null && plan.PublicKey is null))
+        // With no key of either kind nothing can be checked: an optional signature lets the
+        // callback pass unverified, a required one refuses it.
+        if (!plan.Enabled || (plan.Key is null && plan.PublicKey is null && !plan.Required))
         {
             return null;
+        }
+
+        if (plan.Key is null && plan.PublicKey is null)
+        {
+            return CallbackEvents.Unknown(_plan.Code, Errors.CallbackSignatureMismatch, "Callback signature cannot be checked: no key is set", callback.Body, _time.GetUtcNow());
         }
 
         var carried = ReadSignature(plan, message, out var timestamp);

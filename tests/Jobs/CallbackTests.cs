@@ -35,6 +35,19 @@ public sealed class CallbackTests
         Assert.Equal("Callback.SignatureMismatch", forged.Error!.Code);
     }
 
+    [Fact]
+    public async Task Payin_callback_with_a_required_signature_and_no_key_is_refused()
+    {
+        IPayinCallbackHandler handler = Host.Build(Host.Demo().With("Demo", "Signing:PayinCallback:Key="))
+            .Get<IPayinCallbackHandler>("demo");
+        string body = $$"""{"id":"p-1","order":"{{Guid.NewGuid()}}","status":"paid"}""";
+
+        CallbackEvent received = await handler.HandleCallbackAsync(Signed(body, "forged"), default);
+
+        Assert.Equal(CallbackEventType.Unknown, received.Type);
+        Assert.Equal("Callback.SignatureMismatch", received.Error!.Code);
+    }
+
     [Theory]
     [InlineData("confirmed", CallbackEventType.Unknown)]
     [InlineData("done", CallbackEventType.Completed)]
