@@ -207,8 +207,9 @@ internal sealed class MethodGroupExpander
             _problem(path + ":0", "is the provider id, a whole number above zero.");
             return false;
         }
-        // The id is normalized through decimal, so "007" becomes "7" and "1,000" becomes "1000".
-        id = read.ToString(CultureInfo.InvariantCulture);
+        // The id is normalized through decimal, so "007" becomes "7", "1,000" becomes "1000" and
+        // "7.0" becomes "7".
+        id = read.ToString("0", CultureInfo.InvariantCulture);
         if (parts.Count > 1 && !TryBound(parts[1].Value, out min))
         {
             _problem(path + ":1", "is not an amount.");
