@@ -113,8 +113,8 @@ internal sealed class Predicate
     }
 
     /// <summary>
-    /// Checked in this order and the first operator found wins, so a value holding " == " on its
-    /// right side is not split again.
+    /// The leftmost operator in the term wins, so a value holding another operator on its right
+    /// side is not split again.
     /// </summary>
     private static readonly (string Text, Operation Operation)[] Operators =
     {
@@ -153,8 +153,9 @@ internal sealed class Predicate
         foreach (var (token, operation) in Operators)
         {
             var index = text.IndexOf(token, StringComparison.Ordinal);
-            // Zero index means nothing on the left to select, so that operator is skipped.
-            if (index <= 0)
+            // Zero index means nothing on the left to select, so that operator is skipped; so is
+            // one with another operator to its left, as it then stands inside the value.
+            if (index <= 0 || Operators.Any(other => text.IndexOf(other.Text, StringComparison.Ordinal) is > 0 and var at && at < index))
             {
                 continue;
             }
