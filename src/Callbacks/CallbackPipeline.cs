@@ -253,16 +253,18 @@ internal sealed class CallbackPipeline
     {
         var plan = _signature;
 
-        // With no key of either kind nothing can be checked: an optional signature lets the
-        // callback pass unverified, a required one refuses it.
-        if (!plan.Enabled || (plan.Key is null && plan.PublicKey is null && !plan.Required))
+        if (!plan.Enabled)
         {
             return null;
         }
 
+        // With no key of either kind nothing can be checked: an optional signature lets the
+        // callback pass unverified, a required one refuses it.
         if (plan.Key is null && plan.PublicKey is null)
         {
-            return CallbackEvents.Unknown(_plan.Code, Errors.CallbackSignatureMismatch, "Callback signature cannot be checked: no key is set", callback.Body, _time.GetUtcNow());
+            return plan.Required
+                ? CallbackEvents.Unknown(_plan.Code, Errors.CallbackSignatureMismatch, "Callback signature cannot be checked: no key is set", callback.Body, _time.GetUtcNow())
+                : null;
         }
 
         var carried = ReadSignature(plan, message, out var timestamp);
