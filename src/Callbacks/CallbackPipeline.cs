@@ -1,17 +1,13 @@
-using System.Collections.Generic;
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using SYRENO.Finance;
-using SYRENO.Primitives.Results;
-using SYRENO.ShardController.ProviderAdapter.Models;
 using SYRENO.ShardController.ProviderAdapter.Models.Callback;
 using SYRENO.Providers.Universal.Execution;
 using SYRENO.Providers.Universal.Expressions;
 using SYRENO.Providers.Universal.Logging;
 using SYRENO.Providers.Universal.Runtime;
 using SYRENO.Providers.Universal.Services;
-using SYRENO.Types.Codes;
 
 namespace SYRENO.Providers.Universal.Callbacks;
 

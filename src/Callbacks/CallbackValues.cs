@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using SYRENO.Providers.Universal.Execution;
 using SYRENO.Providers.Universal.Expressions;
 using SYRENO.Providers.Universal.Runtime;

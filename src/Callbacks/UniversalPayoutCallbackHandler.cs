@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using SYRENO.ShardController.ProviderAdapter.Models;
 using SYRENO.ShardController.ProviderAdapter.Models.Callback;
 using SYRENO.ShardController.ProviderAdapter.PayoutCallbackHandler;
 using SYRENO.Providers.Universal.Runtime;

@@ -1,8 +1,6 @@
 namespace SYRENO.Providers.Universal.Execution;
 
-using SYRENO.Providers.Universal.Expressions;
 using SYRENO.Providers.Universal.Runtime;
-using SYRENO.ShardController.ProviderAdapter.Models;
 using SYRENO.ShardController.ProviderAdapter.Models.ClientInfo;
 
 internal abstract partial class CreateValues : CallValues

@@ -1,4 +1,3 @@
-using System;
 using SYRENO.Providers.Universal.Expressions;
 
 namespace SYRENO.Providers.Universal.Execution;

@@ -1,6 +1,5 @@
 namespace SYRENO.Providers.Universal.Execution;
 
-using SYRENO.Providers.Universal.Expressions;
 using SYRENO.Providers.Universal.Runtime;
 using SYRENO.Providers.Universal.Services;
 using SYRENO.ShardController.ProviderAdapter.Models;

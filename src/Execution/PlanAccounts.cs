@@ -1,6 +1,5 @@
 namespace SYRENO.Providers.Universal.Execution;
 
-using SYRENO.Providers.Universal.Configuration;
 using SYRENO.Providers.Universal.Runtime;
 
 internal static class PlanAccounts

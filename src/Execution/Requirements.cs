@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace SYRENO.Providers.Universal.Execution;
 
 internal static class Requirements

@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using SYRENO.Providers.Universal.Expressions;
 using SYRENO.Providers.Universal.Runtime;
 

@@ -4,7 +4,6 @@ using SYRENO.ShardController.ProviderAdapter.PayinExecutor;
 using Microsoft.Extensions.Logging;
 
 using SYRENO.Finance;
-using SYRENO.Providers.Universal.Logging;
 using SYRENO.Providers.Universal.Runtime;
 using SYRENO.Types.Codes;
 

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using SYRENO.ShardController.ProviderAdapter.Models;
 using SYRENO.ShardController.ProviderAdapter.PayoutExecutor;
 using SYRENO.Types.Codes;
-using SYRENO.Providers.Universal.Logging;
 using SYRENO.Providers.Universal.Runtime;
 using SYRENO.Providers.Universal.Services;
 

@@ -1,5 +1,4 @@
 using SYRENO.Providers.Universal.Execution;
-using SYRENO.ShardController.ProviderAdapter.Models.ClientInfo;
 
 namespace SYRENO.Providers.Universal.Expressions;
 

@@ -1,5 +1,3 @@
-using System.Linq;
-
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Configuration;
@@ -7,7 +5,6 @@ using Microsoft.Extensions.Logging;
 
 using SYRENO.Providers.Universal.Callbacks;
 using SYRENO.Providers.Universal.Configuration;
-using SYRENO.Providers.Universal.Diagnostics;
 using SYRENO.Providers.Universal.Execution;
 using SYRENO.Providers.Universal.Logging;
 using SYRENO.Providers.Universal.Runtime;

@@ -1,10 +1,6 @@
 namespace SYRENO.Providers.Universal.Logging;
-using System.Net.Http.Headers;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using SYRENO.ShardController.ProviderAdapter.Enums;
-using SYRENO.ShardController.ProviderAdapter.Errors;
-using Types;
 
 /// <summary>
 /// Startup diagnostics for the loaded provider definitions.

@@ -1,6 +1,3 @@
-using System;
-using System.Security.Cryptography;
-
 namespace SYRENO.Providers.Universal.Runtime;
 
 /// <summary>Where a call's random values come from.</summary>

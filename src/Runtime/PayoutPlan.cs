@@ -1,4 +1,3 @@
-using SYRENO.Providers.Universal.Expressions;
 using SYRENO.Types.Codes;
 
 namespace SYRENO.Providers.Universal.Runtime;

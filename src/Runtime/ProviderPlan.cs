@@ -1,5 +1,4 @@
 using SYRENO.Providers.Universal.Diagnostics;
-using SYRENO.ShardController.ProviderAdapter.Enums;
 using SYRENO.Types.Codes;
 
 namespace SYRENO.Providers.Universal.Runtime;

@@ -1,5 +1,4 @@
 namespace SYRENO.Providers.Universal.Runtime;
-using SYRENO.ShardController.ProviderAdapter.Enums;
 using SYRENO.Providers.Universal.Expressions;
 
 /// <summary>

@@ -1,8 +1,5 @@
 namespace SYRENO.Providers.Universal.Runtime;
 using SYRENO.ShardController.ProviderAdapter.Enums;
-using SYRENO.ShardController.ProviderAdapter.Errors;
-using SYRENO.ShardController.ProviderAdapter.Models;
-using SYRENO.Providers.Universal.Configuration;
 using SYRENO.Providers.Universal.Expressions;
 
 sealed class ResponsePlan

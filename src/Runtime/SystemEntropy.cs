@@ -1,10 +1,5 @@
 namespace SYRENO.Providers.Universal.Runtime;
 using System.Security.Cryptography;
-using SYRENO.ShardController.ProviderAdapter.Enums;
-using SYRENO.ShardController.ProviderAdapter.Errors;
-using SYRENO.Providers.Universal.Configuration;
-using SYRENO.Providers.Universal.Expressions;
-using SYRENO.Providers.Universal.Logging;
 
 sealed class SystemEntropy : IEntropy
 {

@@ -1,7 +1,4 @@
 namespace SYRENO.Providers.Universal.Runtime;
-using SYRENO.Providers.Universal.Configuration;
-using SYRENO.Providers.Universal.Expressions;
-using SYRENO.Providers.Universal.Logging;
 
 /// <summary>
 /// A terminal definition: its provider method, amount envelope and declared account.
