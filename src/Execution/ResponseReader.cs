@@ -313,7 +313,6 @@ internal sealed class ResponseReader
 					return null;
 				var digits = Digits(value);
 				// "123 123 123 51" stays itself when no digit bounds are declared
-				// (RFC 0002 · Finding 29)
 				var number = minDigits == 0 && maxDigits == 0 ? value!.Trim() : digits;
 				if (!Fits(digits.Length, minDigits, maxDigits))
 					return null;

@@ -42,8 +42,7 @@ internal static class TokenLogin
         // auth.
         ProviderCall reply = await caller.SendAsync(token.Request, values, AuthPlan.None,
             plan.RequestSignature, cancellationToken).ConfigureAwait(false);
-        ValueSelector select = token.Token;
-        string? obtained = select.Read(reply.ToMessage(token.Request.Path.Source));
+        string? obtained = token.Token.Read(reply.ToMessage(token.Request.Path.Source));
         // A reply with no token is logged with its status and yields null; nothing is cached.
         if (string.IsNullOrWhiteSpace(obtained))
         {
@@ -56,8 +55,7 @@ internal static class TokenLogin
         TimeSpan lifetime = token.Lifetime;
         if (token.ExpiresIn is not null)
         {
-            ValueSelector asked = token.ExpiresIn;
-            if (Amounts.TryParse(asked.Read(reply.ToMessage(token.Request.Path.Source)), out decimal seconds)
+            if (Amounts.TryParse(token.ExpiresIn.Read(reply.ToMessage(token.Request.Path.Source)), out decimal seconds)
                 && seconds > 0)
             {
                 lifetime = TimeSpan.FromSeconds((double)seconds);
