@@ -1,6 +1,9 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using SYRENO.Providers.Universal.@internal;
+using SYRENO.Providers.Universal.Expressions;
 
 namespace SYRENO.Providers.Universal.Diagnostics;
 
@@ -62,25 +65,25 @@ internal sealed class BodyMasker
 
         try
         {
-            if (Expressions.JsonBodies.Parse(body) is not System.Text.Json.Nodes.JsonObject envelope) return body;
+            if (JsonBodies.Parse(body) is not JsonObject envelope) return body;
 
             bool changed = false;
             foreach (string name in _wrapped)
             {
-                if (!envelope.TryGetPropertyValue(name, out System.Text.Json.Nodes.JsonNode? node)) continue;
-                if (node is not System.Text.Json.Nodes.JsonValue value || !value.TryGetValue<string>(out string? text)) continue;
+                if (!envelope.TryGetPropertyValue(name, out JsonNode? node)) continue;
+                if (node is not JsonValue value || !value.TryGetValue<string>(out string? text)) continue;
                 if (string.IsNullOrWhiteSpace(text)) continue;
 
                 // Recursive call masks the inner JSON text with the same rules, including its own
                 // wrapped fields.
-                envelope[name] = System.Text.Json.Nodes.JsonValue.Create(Mask(text));
+                envelope[name] = JsonValue.Create(Mask(text));
                 changed = true;
             }
 
             // Reserialising only on change keeps untouched bodies byte for byte as received.
             return changed ? envelope.ToJsonString() : body;
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             return body;
         }

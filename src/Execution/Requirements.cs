@@ -116,7 +116,7 @@ internal static class Requirements
     /// too.
     /// </summary>
     public static bool Knows<TRequest>(IReadOnlyList<Requirement<TRequest>> known, string name)
-        => known.Any(item => item.Name.Equals(name, System.StringComparison.OrdinalIgnoreCase));
+        => known.Any(item => item.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
     // The first configured requirement the request fails, answered with its own
     // refusal; null when every configured requirement is met.
@@ -133,7 +133,7 @@ internal static class Requirements
         {
             // If two requirements shared a name only the first would ever run.
             var requirement = known.FirstOrDefault(
-                item => item.Name.Equals(name, System.StringComparison.OrdinalIgnoreCase));
+                item => item.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
             // A configured name with no matching requirement is skipped silently, so a misspelt
             // entry disables that check instead of failing; the refusal gets the name as

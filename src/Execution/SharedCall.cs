@@ -18,7 +18,7 @@ internal static class SharedCall
 
         // Prefixes are matched ordinally and case-sensitively, so "Account.x" is not an account
         // placeholder and falls through to the caller.
-        if (name.StartsWith("account.", System.StringComparison.Ordinal))
+        if (name.StartsWith("account.", StringComparison.Ordinal))
         {
             var key = name.Substring("account.".Length);
             // A per-call account set overrides the method's own account; the account name is
@@ -30,7 +30,7 @@ internal static class SharedCall
             return true;
         }
 
-        if (name.StartsWith("method.", System.StringComparison.Ordinal))
+        if (name.StartsWith("method.", StringComparison.Ordinal))
         {
             var key = name.Substring("method.".Length);
             // Unknown method keys resolve to empty rather than returning false.
@@ -48,7 +48,7 @@ internal static class SharedCall
             return true;
         }
 
-        if (name.StartsWith("provider.", System.StringComparison.Ordinal))
+        if (name.StartsWith("provider.", StringComparison.Ordinal))
         {
             value = name.Substring("provider.".Length) switch
             {
@@ -154,10 +154,10 @@ internal static class SharedCall
     /// An identifier with a presentation modifier: the canonical GUID, its "N" digits, a numeric
     /// form, or a synthetic document, line, city or postal value derived from the identifier.
     /// </summary>
-    private static string FormatId(System.Guid id, string modifier) => modifier switch
+    private static string FormatId(Guid id, string modifier) => modifier switch
     {
         "n" => id.ToString("N", CultureInfo.InvariantCulture),
-        "int32" => (System.BitConverter.ToInt32(id.ToByteArray(), 0) & int.MaxValue).ToString(CultureInfo.InvariantCulture),
+        "int32" => (BitConverter.ToInt32(id.ToByteArray(), 0) & int.MaxValue).ToString(CultureInfo.InvariantCulture),
         "doc10" => SyntheticFields.Document(id),
         "line" => SyntheticFields.Line(id),
         "city" => SyntheticFields.City(id),
@@ -166,14 +166,14 @@ internal static class SharedCall
     };
 
     /// <summary>The numeric merchant order: the attempt identifier's leading 32 bits.</summary>
-    private static string MerchantOrderInt(System.Guid id)
+    private static string MerchantOrderInt(Guid id)
     {
         // Reads the first four bytes of the GUID's byte array as a little-endian signed integer.
-        var value = System.BitConverter.ToInt32(id.ToByteArray(), 0);
+        var value = BitConverter.ToInt32(id.ToByteArray(), 0);
         // Math.Abs(int.MinValue) throws OverflowException, so that one value maps to 1; -42
         // becomes 42. This differs from the "int32" modifier, which clears the sign bit, so -1
         // gives 2147483647 there but 1 here.
-        return (value == int.MinValue ? 1 : System.Math.Abs(value)).ToString(CultureInfo.InvariantCulture);
+        return (value == int.MinValue ? 1 : Math.Abs(value)).ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>The per-call values the shared placeholders resolve against.</summary>
@@ -185,9 +185,9 @@ internal static class SharedCall
             string providerCode,
             string providerName,
             decimal major,
-            System.Guid attemptId,
-            System.Guid nonce,
-            System.DateTimeOffset now,
+            Guid attemptId,
+            Guid nonce,
+            DateTimeOffset now,
             string token,
             IReadOnlyDictionary<string, string> account = null,
             string accountName = null)
@@ -217,11 +217,11 @@ internal static class SharedCall
 
         public decimal Major { get; }
 
-        public System.Guid AttemptId { get; }
+        public Guid AttemptId { get; }
 
-        public System.Guid Nonce { get; }
+        public Guid Nonce { get; }
 
-        public System.DateTimeOffset Now { get; }
+        public DateTimeOffset Now { get; }
 
         public string Token { get; }
 

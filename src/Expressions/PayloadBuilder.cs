@@ -17,7 +17,7 @@ internal static class PayloadBuilder
 	public static string BuildQuery(
 		IReadOnlyDictionary<string, FieldTemplate> fields, IPlaceholderSource source)
 	{
-		System.ArgumentNullException.ThrowIfNull(fields);
+		ArgumentNullException.ThrowIfNull(fields);
 
 		List<string> pairs = new(fields.Count);
 		foreach ((string name, FieldTemplate template) in fields)
@@ -27,8 +27,8 @@ internal static class PayloadBuilder
 			string? rendered = template.RenderText(source);
 			if (rendered is not null)
 				pairs.Add(
-					System.Uri.EscapeDataString(name) + "=" +
-					System.Uri.EscapeDataString(rendered));
+					Uri.EscapeDataString(name) + "=" +
+					Uri.EscapeDataString(rendered));
 		}
 		return string.Join('&', pairs);
 	}
@@ -58,7 +58,7 @@ internal static class PayloadBuilder
 		IReadOnlyDictionary<string, FieldTemplate> fields, IPlaceholderSource source,
 		IReadOnlyList<string>? stringify = null)
 	{
-		System.ArgumentNullException.ThrowIfNull(fields);
+		ArgumentNullException.ThrowIfNull(fields);
 
 		JsonObject root = new();
 		foreach ((string name, FieldTemplate template) in fields)
@@ -66,7 +66,7 @@ internal static class PayloadBuilder
 			// A raw field whose text is exactly "null" becomes an explicit JSON null, so the key
 			// is still present; every other null render leaves the key out.
 			if (template.Kind == FieldKind.Raw &&
-				string.Equals(template.RenderText(source), "null", System.StringComparison.Ordinal))
+				string.Equals(template.RenderText(source), "null", StringComparison.Ordinal))
 				Place(root, name, null);
 			else
 			{
@@ -88,7 +88,7 @@ internal static class PayloadBuilder
 	/// </summary>
 	private static void Stringify(JsonObject root, string name)
 	{
-		int dot = name.IndexOf('.', System.StringComparison.Ordinal);
+		int dot = name.IndexOf('.', StringComparison.Ordinal);
 		if (dot < 0)
 		{
 			JsonNode? node = root[name];
@@ -119,7 +119,7 @@ internal static class PayloadBuilder
 	/// </summary>
 	private static void Place(JsonObject root, string name, JsonNode? value)
 	{
-		int dot = name.IndexOf('.', System.StringComparison.Ordinal);
+		int dot = name.IndexOf('.', StringComparison.Ordinal);
 		if (dot < 0)
 		{
 			root[name] = value;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using SYRENO.Providers.Universal.Execution;
 
 namespace SYRENO.Providers.Universal.Expressions;
@@ -124,7 +125,7 @@ internal static class PlaceholderCatalog
             Accepts = In(IdModifiers, Request, PayoutRequest, Callback),
             Payin = (x, p) => ValueFormats.Id(x.AttemptId, p.Modifier),
             Payout = (x, p) => ValueFormats.Id(x.AttemptId, p.Modifier),
-            Proof = (x, p) => x.AttemptId.ToString(p.Modifier == "n" ? "N" : "D", global::System.Globalization.CultureInfo.InvariantCulture),
+            Proof = (x, p) => x.AttemptId.ToString(p.Modifier == "n" ? "N" : "D", CultureInfo.InvariantCulture),
             Callback = (x, p) => ValueFormats.Id(x.AttemptId, p.Modifier),
             Gaps = ["Proof: {attemptId:int32} renders as {attemptId}."],
         },
@@ -596,7 +597,7 @@ internal static class PlaceholderCatalog
         => Timestamps.Format(values.Now, placeholder.Modifier);
 
     private static string Nonce(CallValues values, Placeholder placeholder)
-        => values.Nonce.ToString("N", global::System.Globalization.CultureInfo.InvariantCulture);
+        => values.Nonce.ToString("N", CultureInfo.InvariantCulture);
 
     private static string MethodField(CreateValues values, Placeholder placeholder)
         => ReadField(MethodFields, values, Field(placeholder));

@@ -1,5 +1,6 @@
 namespace SYRENO.Providers.Universal.Runtime;
 using SYRENO.Providers.Universal.Expressions;
+using SYRENO.ShardController.ProviderAdapter.Enums;
 
 /// <summary>
 /// The rule that turns a terminal response into the display-ready requisites.
@@ -11,7 +12,7 @@ sealed class RequisiteRule
     /// only read once this predicate holds.
     /// </summary>
     public required Predicate When { get; init; }
-    public System.Nullable<SYRENO.ShardController.ProviderAdapter.Enums.PaymentDetailsType> Type { get; init; }
+    public PaymentDetailsType? Type { get; init; }
     public MessageTemplate? Value { get; init; }
     public MessageTemplate? Payload { get; init; }
     public MessageTemplate? Url { get; init; }
