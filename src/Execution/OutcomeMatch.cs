@@ -30,7 +30,7 @@ internal readonly record struct OutcomeMatch(OutcomeRule Rule, string Code)
             var code = rule.ReadCode(message);
             // A refusing rule that yields no code still produces "Api.Refused", so a refusal
             // always has a non-empty code.
-            return new OutcomeMatch(rule, string.IsNullOrWhiteSpace(code) ? "Api.Refused" : code);
+            return new OutcomeMatch(rule, string.IsNullOrWhiteSpace(code) ? Errors.ApiRefused : code);
         }
 
         return null;
@@ -51,7 +51,7 @@ internal readonly record struct OutcomeMatch(OutcomeRule Rule, string Code)
 
         if (statusCode > 299 || statusCode < 200)
         {
-            return new Refusal("Api.HttpError", providerText ?? $"Provider answered HTTP {statusCode}", false, null);
+            return new Refusal(Errors.ApiHttpError, providerText ?? $"Provider answered HTTP {statusCode}", false, null);
         }
 
         return null;

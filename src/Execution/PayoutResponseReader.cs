@@ -40,7 +40,7 @@ internal sealed class PayoutResponseReader
         // error, not as accepted.
         if (string.IsNullOrWhiteSpace(externalId))
         {
-            return ExecuteResponses.Error("Api.ContractError", "Accepted payout has no provider payment id", call.Body);
+            return ExecuteResponses.Error(Errors.ApiContractError, "Accepted payout has no provider payment id", call.Body);
         }
 
         // Expiry is optional; whatever ParseAny returns for a missing or unreadable value is

@@ -43,7 +43,7 @@ internal static class PreCallChecks
             Logging.EngineLogs.AmountOutOfRange(logger, plan.Code.Value, method.Code.Value, Expressions.Amounts.FormatPlain(major));
             // An amount no band covers is declined rather than errored, so it reads as a business
             // refusal.
-            return ExecuteResponses.Declined("Validation.AmountOutOfRange", "Amount " + Expressions.Amounts.FormatPlain(major) + " falls outside every band of " + method.Code.Value);
+            return ExecuteResponses.Declined(Errors.AmountOutOfRange, "Amount " + Expressions.Amounts.FormatPlain(major) + " falls outside every band of " + method.Code.Value);
         }
 
         providerMethod = band;
@@ -55,7 +55,7 @@ internal static class PreCallChecks
     {
         Logging.EngineLogs.MethodNotSupported(logger, plan.Code.Value, code);
 
-        return ExecuteResponses.Error("Validation.MethodNotSupported", "Method " + code + " is not configured");
+        return ExecuteResponses.Error(Errors.MethodNotSupported, "Method " + code + " is not configured");
     }
 
     public static ExecuteResponse? CurrencyMismatch(ProviderPlan plan, string code, string configured, Money amount, Microsoft.Extensions.Logging.ILogger logger)
@@ -69,12 +69,12 @@ internal static class PreCallChecks
 
         Logging.EngineLogs.CurrencyMismatch(logger, plan.Code.Value, code, configured, incoming);
 
-        return ExecuteResponses.Error("Validation.CurrencyMismatch", $"Method {code} is configured for {configured}, got {incoming}");
+        return ExecuteResponses.Error(Errors.CurrencyMismatch, $"Method {code} is configured for {configured}, got {incoming}");
     }
 
     public static ExecuteResponse? Precision(decimal major)
     {
         // More than two decimal places is rejected, for example 10.005.
-        return Expressions.Amounts.HasUnsupportedPrecision(major, 2) ? ExecuteResponses.Error("Validation.AmountPrecisionNotSupported", "Provider keeps two decimals, got " + Expressions.Amounts.FormatPlain(major)) : null;
+        return Expressions.Amounts.HasUnsupportedPrecision(major, 2) ? ExecuteResponses.Error(Errors.AmountPrecisionNotSupported, "Provider keeps two decimals, got " + Expressions.Amounts.FormatPlain(major)) : null;
     }
 }

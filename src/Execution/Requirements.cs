@@ -12,20 +12,20 @@ internal static class Requirements
             "clientId",
             (request, _, _) => string.IsNullOrWhiteSpace(request.ClientInfo?.ClientId),
             (_, _, _) => Services.ExecuteResponses.Error(
-                "Validation.ClientIdMissing",
+                Errors.ClientIdMissing,
                 "Request carries no ClientInfo.ClientId, which the provider requires")),
         new(
             "clientEmail",
             (request, _, _) => string.IsNullOrWhiteSpace(request.ClientInfo?.Email?.Value),
             (_, _, _) => Services.ExecuteResponses.Error(
-                "Validation.ClientEmailMissing",
+                Errors.ClientEmailMissing,
                 "Request carries no ClientInfo.Email, which the provider requires")),
         new(
             "clientIp",
             (request, method, plan) => request.ClientInfo?.Ip is null
                 && !HasPool(plan.IpPools, method.Country),
             Unavailable(
-                "Validation.CustomerIpUnavailable",
+                Errors.CustomerIpUnavailable,
                 country => $"No IP pool for country {country}, which the provider requires as customer.ip_address")),
         new(
             "clientName",
@@ -33,13 +33,13 @@ internal static class Requirements
                 && string.IsNullOrWhiteSpace(request.ClientInfo?.Surname)
                 && !HasPool(plan.NamePools, method.Country),
             Unavailable(
-                "Validation.CustomerNameUnavailable",
+                Errors.CustomerNameUnavailable,
                 country => $"No name pool for country {country}, which the provider requires as the payer name")),
         new(
             "integerAmount",
             (request, _, _) => Expressions.Amounts.HasUnsupportedPrecision(request.RequestedAmount.ToMajor(), 0),
             (request, _, _) => Services.ExecuteResponses.Error(
-                "Validation.AmountPrecisionNotSupported",
+                Errors.AmountPrecisionNotSupported,
                 $"Provider takes whole units only, got {Expressions.Amounts.FormatPlain(request.RequestedAmount.ToMajor())}")),
     ];
 
@@ -52,7 +52,7 @@ internal static class Requirements
             "customerId",
             (request, _, _) => string.IsNullOrWhiteSpace(request.CustomerId),
             (_, _, _) => Services.ExecuteResponses.Error(
-                "Validation.CustomerIdMissing",
+                Errors.CustomerIdMissing,
                 "Request carries no CustomerId, which the provider requires")),
         new(
             "recipientName",
@@ -78,32 +78,32 @@ internal static class Requirements
             "bankCode",
             (request, _, _) => string.IsNullOrWhiteSpace(request.Recipient.BankCode.Value),
             (_, _, _) => Services.ExecuteResponses.Error(
-                "Validation.BankCodeMissing",
+                Errors.BankCodeMissing,
                 "Request carries no bank code, which the provider requires")),
         new(
             "clientId",
             (request, _, _) => string.IsNullOrWhiteSpace(request.ClientInfo?.ClientId),
             (_, _, _) => Services.ExecuteResponses.Error(
-                "Validation.ClientIdMissing",
+                Errors.ClientIdMissing,
                 "Request carries no ClientInfo.ClientId, which the provider requires")),
         new(
             "clientEmail",
             (request, _, _) => string.IsNullOrWhiteSpace(request.ClientInfo?.Email?.Value),
             (_, _, _) => Services.ExecuteResponses.Error(
-                "Validation.ClientEmailMissing",
+                Errors.ClientEmailMissing,
                 "Request carries no ClientInfo.Email, which the provider requires")),
         new(
             "clientIp",
             (request, _, _) => request.ClientInfo?.Ip is null,
             (_, _, _) => Services.ExecuteResponses.Error(
-                "Validation.CustomerIpUnavailable",
+                Errors.CustomerIpUnavailable,
                 "Request carries no ClientInfo.Ip, which the provider requires")),
         new(
             "clientName",
             (request, _, _) => string.IsNullOrWhiteSpace(request.ClientInfo?.Name)
                 && string.IsNullOrWhiteSpace(request.ClientInfo?.Surname),
             (_, _, _) => Services.ExecuteResponses.Error(
-                "Validation.CustomerNameUnavailable",
+                Errors.CustomerNameUnavailable,
                 "Request carries no ClientInfo.Name, which the provider requires")),
     ];
 
@@ -164,7 +164,7 @@ internal static class Requirements
         Runtime.MethodPlan method,
         string name)
         => Services.ExecuteResponses.Error(
-            "Validation.RecipientMissing",
+            Errors.RecipientMissing,
             $"Request carries no {name}, which the provider requires");
 
     // A refusal for a pool a country came up empty from, naming the country.

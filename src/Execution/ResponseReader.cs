@@ -69,7 +69,7 @@ internal sealed class ResponseReader
 			// A bank without a code in the catalog is a flat refusal, never a payment
 			// shown without its issuer.
 			return ExecuteResponses.Error(
-				"Mapping.BankNotMapped",
+				Errors.BankNotMapped,
 				$"Bank {unmappedIssuer} has no code in our system",
 				call.Body);
 		}
@@ -96,11 +96,11 @@ internal sealed class ResponseReader
 
 		return response.EmptyResult == ProviderResultType.Declined
 			? ExecuteResponses.Declined(
-				string.IsNullOrWhiteSpace(response.EmptyCode) ? "Api.NoActionInResponse" : response.EmptyCode!,
+				string.IsNullOrWhiteSpace(response.EmptyCode) ? Errors.NoActionInResponse : response.EmptyCode!,
 				"Provider accepted the payment and sent neither a requisite nor a redirect",
 				call.Body)
 			: ExecuteResponses.Error(
-				string.IsNullOrWhiteSpace(response.EmptyCode) ? "Api.NoActionInResponse" : response.EmptyCode!,
+				string.IsNullOrWhiteSpace(response.EmptyCode) ? Errors.NoActionInResponse : response.EmptyCode!,
 				"Provider accepted the payment and sent neither a requisite nor a redirect",
 				call.Body);
 	}

@@ -40,14 +40,14 @@ internal sealed class UniversalPayinProofSubmitter(
         ProofPlan? proof = _plan.Proof;
         if (proof is null)
         {
-            return ProofSubmitResponses.Error("Api.ContractError", "Provider definition has no Proof call", null);
+            return ProofSubmitResponses.Error(Errors.ApiContractError, "Provider definition has no Proof call", null);
         }
 
         // A receipt cannot be matched to a payment without the provider's identifier, so the
         // request stops before any call.
         if (string.IsNullOrWhiteSpace(request.ProviderPaymentId))
         {
-            return ProofSubmitResponses.Error("Validation.ProofProviderPaymentIdMissing",
+            return ProofSubmitResponses.Error(Errors.ProofProviderPaymentIdMissing,
                 "Receipt submitted for a payment with no provider identifier", null);
         }
 

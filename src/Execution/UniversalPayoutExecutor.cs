@@ -61,7 +61,7 @@ internal sealed class UniversalPayoutExecutor : IPayoutExecutor
         // as well.
         if (request.Recipient is null)
         {
-            return ExecuteResponses.Error("Validation.RecipientMissing", "Request carries no recipient", null, null);
+            return ExecuteResponses.Error(Errors.RecipientMissing, "Request carries no recipient", null, null);
         }
 
         if (_plan.Fixture)
@@ -102,7 +102,7 @@ internal sealed class UniversalPayoutExecutor : IPayoutExecutor
         if (PayoutRequestValues.AsksProviderBank(method.Request)
             && _plan.Issuers.FindProviderId(recipient.BankCode.Value) is null)
         {
-            return ExecuteResponses.Error("Mapping.BankNotMapped",
+            return ExecuteResponses.Error(Errors.BankNotMapped,
                 "Bank " + recipient.BankCode.Value + " has no provider id", null, null);
         }
 
