@@ -77,16 +77,16 @@ internal sealed class CallbackValues : IPlaceholderSource
     {
         // A canonical query modifier may name an account field whose value takes part in the
         // build; the signature parameter itself is left out through OmitQuery.
-        if (QueryCanon.TryParse(modifier, out var order))
+        if (QueryCanon.TryParse(modifier, out var credential))
         {
-            string? account = null;
+            string? secret = null;
 
-            if (order is not null)
+            if (credential is not null)
             {
-                Account.TryGetValue(order, out account);
+                Account.TryGetValue(credential, out secret);
             }
 
-            return QueryCanon.Build(Message.Query, OmitQuery, order, account);
+            return QueryCanon.Build(Message.Query, OmitQuery, credential, secret);
         }
 
         // Without a canonical modifier, the query is joined as-is with no escaping, and the

@@ -363,12 +363,12 @@ internal static class DefinitionBase
             if (Known.TryGetValue(type, out Shape? known))
                 return known;
 
-            Type? dictionary = Dictionary(type);
-            if (dictionary is not null)
+            Type? valueType = DictionaryValueType(type);
+            if (valueType is not null)
             {
                 var map = new Shape(ShapeKind.Map);
                 Known[type] = map;
-                map._values = Of(dictionary);
+                map._values = Of(valueType);
                 return map;
             }
 
@@ -406,7 +406,7 @@ internal static class DefinitionBase
             return _kind != ShapeKind.Loose || below.GetChildren().Any() && own.GetChildren().Any();
         }
 
-        private static Type? Dictionary(Type type)
+        private static Type? DictionaryValueType(Type type)
         {
             // An interface type does not list itself among its interfaces, so it is added to the
             // candidates.

@@ -72,43 +72,43 @@ internal sealed class MethodGroupExpander
         Dictionary<string, IReadOnlyDictionary<string, string>> bodies = ReadBodies(settings.Body ?? group.GetSection("Body"));
         // Holds every id that produced a row, so Push and Body entries naming no such id can be
         // reported at the end.
-        HashSet<string> methodCodes = new(StringComparer.Ordinal);
+        HashSet<string> rowIds = new(StringComparer.Ordinal);
         IConfigurationSection operators = settings.Operators ?? group.GetSection("Operators");
         if (!operators.GetChildren().Any())
         {
             _problem(path + ":Operators", "is empty.");
             return;
         }
-        foreach (IConfigurationSection name in operators.GetChildren())
+        foreach (IConfigurationSection operatorSection in operators.GetChildren())
         {
-            string provider = name.Key.Trim();
-            string at = path + ":Operators:" + provider;
+            string operatorName = operatorSection.Key.Trim();
+            string at = path + ":Operators:" + operatorName;
             // Written into the method code as is.
-            if (provider.Length == 0 || provider.Any(ch => !char.IsAsciiLetterOrDigit(ch)))
+            if (operatorName.Length == 0 || operatorName.Any(ch => !char.IsAsciiLetterOrDigit(ch)))
             {
                 _problem(at, "must be letters and digits: it is written into the method code.");
                 continue;
             }
             // The order of ids matters, because the first one names its method differently from
             // the rest.
-            List<IConfigurationSection> band = InIndexOrder(name).ToList();
-            if (band.Count == 0)
+            List<IConfigurationSection> bands = InIndexOrder(operatorSection).ToList();
+            if (bands.Count == 0)
             {
                 _problem(at, "has no provider ids.");
                 continue;
             }
-            for (int part = 0; part < band.Count; part++)
+            for (int part = 0; part < bands.Count; part++)
             {
                 string partPath = $"{at}:{part}";
-                if (!TryReadBand(partPath, band[part], out string id, out decimal minimum, out decimal maximum))
+                if (!TryReadBand(partPath, bands[part], out string id, out decimal minimum, out decimal maximum))
                 {
                     continue;
                 }
 
                 // The first id uses the operator name alone, later ones add their id. For operator
                 // "MTN" with ids 101 and 202, this gives "MTN" and "MTN202".
-                string provider_method = part == 0 ? provider : provider + id;
-                string method = $"P2P_PAYIN_{familyToken}_{currency}_{iso}_{provider_method}_{currency}_{iso}_{provider_method}";
+                string bank = part == 0 ? operatorName : operatorName + id;
+                string method = $"P2P_PAYIN_{familyToken}_{currency}_{iso}_{bank}_{currency}_{iso}_{bank}";
                 // Rows are shared across groups; the first group to claim a method code keeps it,
                 // and later ones are reported.
                 if (rows.ContainsKey(method))
@@ -117,7 +117,7 @@ internal sealed class MethodGroupExpander
                     continue;
                 }
 
-                methodCodes.Add(id);
+                rowIds.Add(id);
                 // A terminal is added only when a limit is set. Min 0 and max 0 means no terminal
                 // at all.
                 List<TerminalSettings> terminals = minimum > 0 || maximum > 0
@@ -138,18 +138,18 @@ internal sealed class MethodGroupExpander
             }
         }
 
-        foreach (string at in accepting)
+        foreach (string id in accepting)
         {
-            if (!methodCodes.Contains(at))
+            if (!rowIds.Contains(id))
             {
-                _problem(path + ":Push", $"'{at}' is not a provider id of this group.");
+                _problem(path + ":Push", $"'{id}' is not a provider id of this group.");
             }
         }
-        foreach (string at in bodies.Keys)
+        foreach (string id in bodies.Keys)
         {
-            if (!methodCodes.Contains(at))
+            if (!rowIds.Contains(id))
             {
-                _problem(path + ":Body", $"'{at}' is not a provider id of this group.");
+                _problem(path + ":Body", $"'{id}' is not a provider id of this group.");
             }
         }
     }
@@ -159,10 +159,10 @@ internal sealed class MethodGroupExpander
         foreach (IConfigurationSection child in section.GetChildren())
         {
             // Blank entries are skipped. Repeated ids collapse into one.
-            string at = (child.Value ?? string.Empty).Trim();
-            if (at.Length > 0)
+            string id = (child.Value ?? string.Empty).Trim();
+            if (id.Length > 0)
             {
-                ids.Add(at);
+                ids.Add(id);
             }
         }
         return ids;

@@ -246,7 +246,7 @@ internal static class FixtureReply
     {
         // Unknown countries use their first two characters, which throws when the country code has
         // fewer than two.
-        var a2 = Alpha2.TryGetValue(country, out var pair) ? pair : country[..2];
+        var a2 = Alpha2.TryGetValue(country, out var code) ? code : country[..2];
 
         // Result is the two-letter country, check digits "00", the marker, then sixteen digits,
         // for example "RU00" + marker + "0000000000000001".

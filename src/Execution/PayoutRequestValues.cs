@@ -82,10 +82,10 @@ internal sealed class PayoutRequestValues : CreateValues
 
         // The name is split at the first space only, so "Ana Maria Lopez" gives first "Ana" and
         // last "Maria Lopez".
-        var split = whole.IndexOf(' ');
-        var first = split < 0 ? whole : whole[..split];
+        var space = whole.IndexOf(' ');
+        var first = space < 0 ? whole : whole[..space];
         // A single-word name is used as both first and last.
-        var rest = split < 0 ? whole : whole[(split + 1)..].Trim();
+        var rest = space < 0 ? whole : whole[(space + 1)..].Trim();
 
         return modifier switch
         {

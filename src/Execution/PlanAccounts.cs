@@ -10,9 +10,9 @@ internal static class PlanAccounts
     /// </summary>
     public static IReadOnlyDictionary<string, string> First(ProviderPlan plan)
     {
-        foreach (var pairs in plan.Accounts.Values)
+        foreach (var account in plan.Accounts.Values)
         {
-            return pairs;
+            return account;
         }
 
         return Empty.Strings;

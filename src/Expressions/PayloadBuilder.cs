@@ -100,8 +100,8 @@ internal static class PayloadBuilder
 
 		// A missing or non-object segment ends the walk without error, so an unmatched cast path
 		// is ignored.
-		if (root[name[..dot]] is JsonObject object_)
-			Stringify(object_, name[(dot + 1)..]);
+		if (root[name[..dot]] is JsonObject child)
+			Stringify(child, name[(dot + 1)..]);
 	}
 
 	/// <summary>
@@ -129,8 +129,8 @@ internal static class PayloadBuilder
 		string head = name[..dot], rest = name[(dot + 1)..];
 		// A scalar already at the head is overwritten by a new object, so the later field in order
 		// wins over the earlier one.
-		if (root[head] is not JsonObject object_)
-			root[head] = object_ = new JsonObject();
-		Place(object_, rest, value);
+		if (root[head] is not JsonObject child)
+			root[head] = child = new JsonObject();
+		Place(child, rest, value);
 	}
 }

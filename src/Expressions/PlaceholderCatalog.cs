@@ -583,14 +583,14 @@ internal static class PlaceholderCatalog
             throw new InvalidOperationException($"'{entry.Name}' names Proof in Accepts; the receipt scope is derived.");
         }
 
-        var receipt = new Dictionary<TemplateScope, ModifierRule>(entry.Accepts);
+        var scopes = new Dictionary<TemplateScope, ModifierRule>(entry.Accepts);
         // An entry with a Proof renderer but no Request scope gets no Proof scope. Its renderer
         // exists but validation reports it as unknown in a receipt.
         if (entry.Proof is not null && entry.Accepts.TryGetValue(Request, out var rule))
         {
-            receipt[TemplateScope.Proof] = rule;
+            scopes[TemplateScope.Proof] = rule;
         }
-        return receipt;
+        return scopes;
     }
 
     private static string Now(CallValues values, Placeholder placeholder)

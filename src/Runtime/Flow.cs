@@ -60,14 +60,14 @@ internal sealed class Flow
     static readonly Dictionary<string, Flow> ByWord = All.ToDictionary(flow => flow.Word, StringComparer.Ordinal);
 
     internal string Word { get; }
-    readonly FlowPart[] _name;
+    readonly FlowPart[] _parts;
     readonly bool _target;
 
-    Flow(string word, params FlowPart[] name)
+    Flow(string word, params FlowPart[] parts)
     {
-        // _name is set before Contains runs, because Contains walks _name.
+        // _parts is set before Contains runs, because Contains walks _parts.
         Word = word;
-        _name = name;
+        _parts = parts;
         // Only P2P carries target sides. This flag sets the side token floor: 6 with a target, 3
         // without.
         _target = Contains(FlowPart.TargetCurrency);
@@ -120,9 +120,9 @@ internal sealed class Flow
             // WT is dropped only when a full set of sides would still be left. With a target that
             // is 7 or more tokens, so "RUB_RUS_A_USD_USA_B_WT" loses WT but "RUB_RUS_USD_USA_B_WT"
             // keeps it.
-            int body = _target ? 6 : 3;
+            int sideFloor = _target ? 6 : 3;
 
-            if (tokens.Length >= body + 1 && tokens[^1].Equals("WT", StringComparison.Ordinal))
+            if (tokens.Length >= sideFloor + 1 && tokens[^1].Equals("WT", StringComparison.Ordinal))
                 tokens = tokens[..^1];
         }
 
@@ -136,7 +136,7 @@ internal sealed class Flow
 
         // This relies on Direction and Requisite being declared before any side part. Parts after
         // the first side part are never reached here.
-        foreach (FlowPart part in _name)
+        foreach (FlowPart part in _parts)
         {
             switch (part)
             {
@@ -233,7 +233,7 @@ internal sealed class Flow
 
     bool Contains(FlowPart part)
     {
-        foreach (FlowPart kept in _name)
+        foreach (FlowPart kept in _parts)
         {
             if (kept == part)
                 return true;

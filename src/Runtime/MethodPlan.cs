@@ -74,9 +74,9 @@ internal sealed class MethodPlan
 
             // An empty band account name falls back to the method's name. A band account map falls
             // back only when it is null, so an empty band map is kept as it is.
-            string account = string.IsNullOrEmpty(terminal.AccountName) ? AccountName : terminal.AccountName;
+            string accountName = string.IsNullOrEmpty(terminal.AccountName) ? AccountName : terminal.AccountName;
             IReadOnlyDictionary<string, string> bandAccount = terminal.Account ?? Account;
-            return new AmountBand(terminal.ProviderMethod, account, bandAccount);
+            return new AmountBand(terminal.ProviderMethod, accountName, bandAccount);
         }
 
         // Reached only when bands exist and none accepts the amount.
